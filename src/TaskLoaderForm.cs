@@ -65,8 +65,12 @@ namespace TaskLoader
             // concatenation, which means entries in SearchPath must not end with a separator.
             name = Path.DirectorySeparatorChar + name;
 
-            // Reads the coordinator stored in the sender domain's data slot, so this handler
-            // depends on SetData having run first.
+            // Reads the coordinator stored in the sender domain's data slot; until SetData has run
+            // there is none, and the name is left to the runtime.
+            if (((AppDomain)sender).GetData("TaskCoordinator") == null)
+            {
+                return null;
+            }
             string[] searchPath = ((TaskCoordinator)((AppDomain)sender).GetData("TaskCoordinator")).Descriptor.SearchPath.Split(';');
 
             foreach (string curPath in searchPath)
