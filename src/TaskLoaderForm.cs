@@ -67,11 +67,12 @@ namespace TaskLoader
 
             // Reads the coordinator stored in the sender domain's data slot; until SetData has run
             // there is none, and the name is left to the runtime.
-            if (((AppDomain)sender).GetData("TaskCoordinator") == null)
+            TaskCoordinator tc = (TaskCoordinator)((AppDomain)sender).GetData("TaskCoordinator");
+            if (tc == null)
             {
                 return null;
             }
-            string[] searchPath = ((TaskCoordinator)((AppDomain)sender).GetData("TaskCoordinator")).Descriptor.SearchPath.Split(';');
+            string[] searchPath = tc.Descriptor.SearchPath.Split(';');
 
             foreach (string curPath in searchPath)
             {
