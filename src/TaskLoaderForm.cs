@@ -79,8 +79,7 @@ namespace TaskLoader
                 if (File.Exists(curPath + name))
                 {
                     AssemblyName anm = new AssemblyName();
-                    string full_name = curPath + name;
-                    anm.CodeBase = "file:///" + full_name;
+                    anm.CodeBase = "file:///" + curPath + name;
                     return Assembly.Load(anm);
                 }
             }
